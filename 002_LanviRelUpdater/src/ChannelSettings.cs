@@ -81,8 +81,8 @@ namespace LanviRel.Updater
             ChannelSettings settings = new ChannelSettings
             {
                 Channel = CompiledChannel,
-                ManifestUrl = "https://updates.gamefeed.example/updates/prod/latest",
-                LauncherManifestUrl = "https://updates.gamefeed.example/updates/launcher/prod/latest",
+                ManifestUrl = ChannelEndpoint.ManifestUrl,
+                LauncherManifestUrl = ChannelEndpoint.LauncherManifestUrl,
                 LauncherReleaseVersion = ReleaseVersion.Parse(LauncherVersion),
                 AdditionalPackageHosts = new List<string>(ChannelEndpoint.AdditionalPackageHosts)
             };
