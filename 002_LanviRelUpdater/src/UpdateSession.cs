@@ -71,7 +71,7 @@ namespace LanviRel.Updater
             try
             {
                 _layout.EnsureDirectories();
-                Log("--- launcher 1.1.2 starting, channel=" +
+                Log("--- launcher " + ChannelSettings.LauncherVersion + " starting, channel=" +
                     Channels.ToWire(_settings.Channel) + ", root=" + _layout.RootDirectory);
                 Log("manifest url: " + _settings.ManifestUrl +
                     (_settings.OverrideSource != null ? " (from " + _settings.OverrideSource + ")" : ""));
