@@ -15,20 +15,19 @@ parser = argparse.ArgumentParser()
 parser.add_argument("kind", choices=["client", "launcher"])
 parser.add_argument("folder")
 parser.add_argument("version")
-parser.add_argument("--release-id")
 parser.add_argument("--exe", default="GameClient.exe", help="client executablePath")
 parser.add_argument("--required", action="store_true")
 parser.add_argument("--preserve", action="append", default=[], help="client additionalPreservedPaths entry")
-parser.add_argument("--site", default=os.environ.get("LANVIREL_SITE", os.path.join(here, "site")))
 args = parser.parse_args()
 
 name = "ManifestUrl" if args.kind == "client" else "LauncherManifestUrl"
 manifest_url = re.search(r'const string %s = "([^"]+)"' % name, source).group(1)
 origin = re.match(r"https://[^/]+", manifest_url).group(0)
-release_id = args.release_id or args.version
+release_id = args.version
+site = os.path.join(here, "site")
 
 package = "packages/%s-%s.zip" % (args.kind, release_id)
-package_path = os.path.join(args.site, package)
+package_path = os.path.join(site, package)
 os.makedirs(os.path.dirname(package_path), exist_ok=True)
 with zipfile.ZipFile(package_path, "w", zipfile.ZIP_DEFLATED) as archive:
     for folder, _, files in os.walk(args.folder):
@@ -49,7 +48,7 @@ if args.kind == "client":
 else:
     manifest.update(launcherVersion=args.version, entrypoint="LanviRel.exe")
 
-manifest_path = os.path.join(args.site, manifest_url[len(origin) + 1:])
+manifest_path = os.path.join(site, manifest_url[len(origin) + 1:])
 os.makedirs(os.path.dirname(manifest_path), exist_ok=True)
 with open(manifest_path, "w") as out:
     json.dump(manifest, out, indent=2)

@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in for the LanviRel update service (a game's server, not rebuilt here): a plain static
-# HTTPS file server on 127.0.0.1:443 serving stubs/site (stubs/publish.py fills it).
+# HTTPS file server on 127.0.0.1:443 serving stubs/site (stubs/publish.py fills it); its
+# requests are logged to stubs/update-service.log.
 # It makes a throwaway CA and a certificate for the update host compiled into the launcher,
 # trusts that CA for Mono, and points that host name at 127.0.0.1 in /etc/hosts. The
 # launcher's endpoints and policies stay as compiled. Needs root, openssl and Mono's cert-sync.
@@ -8,7 +9,7 @@
 #   update-service.sh COMMAND...      serve while COMMAND runs, then stop; exits with its status
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
-site="${LANVIREL_SITE:-$here/site}"
+site="$here/site"
 certs="$here/.certs"
 host=$(grep -o 'const string ManifestUrl = "https://[^/"]*' "$here/../002_LanviRelUpdater/src/UpdateTransaction.cs" | cut -d/ -f3)
 mkdir -p "$site" "$certs"
@@ -32,7 +33,7 @@ context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
 context.load_cert_chain(sys.argv[2], sys.argv[3])
 server.socket = context.wrap_socket(server.socket, server_side=True)
 server.serve_forever()
-' "$site" "$certs/server.pem" "$certs/server.key" &
+' "$site" "$certs/server.pem" "$certs/server.key" 2>>"$here/update-service.log" &
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 for _ in $(seq 50); do
@@ -40,6 +41,7 @@ for _ in $(seq 50); do
   kill -0 $server 2>/dev/null || { echo "update-service: the server did not start" >&2; exit 1; }
   sleep 0.2
 done
+kill -0 $server 2>/dev/null || { echo "update-service: the server stopped; see $here/update-service.log" >&2; exit 1; }
 echo "update-service: serving $site as https://$host/ (pid $server)"
 
 if [ $# -eq 0 ]; then
