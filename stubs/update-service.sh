@@ -15,14 +15,15 @@ host=$(grep -o 'const string ManifestUrl = "https://[^/"]*' "$here/../002_LanviR
 mkdir -p "$site" "$certs"
 
 if [ ! -f "$certs/server.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=LanviRel stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=LanviRel stand-in CA $(date +%s%N)" \
     -addext basicConstraints=critical,CA:TRUE -keyout "$certs/ca.key" -out "$certs/ca.pem" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=$host" -keyout "$certs/server.key" -out "$certs/server.csr" 2>/dev/null
   printf 'subjectAltName=DNS:%s\n' "$host" > "$certs/server.ext"
   openssl x509 -req -in "$certs/server.csr" -CA "$certs/ca.pem" -CAkey "$certs/ca.key" -CAcreateserial \
     -days 30 -extfile "$certs/server.ext" -out "$certs/server.pem" 2>/dev/null
-  cert-sync --quiet --user "$certs/ca.pem"
 fi
+# Every start trusts this checkout's CA again: cert-sync replaces what it synced before.
+cert-sync --quiet --user "$certs/ca.pem"
 grep -q "[[:space:]]$host\$" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
 
 python3 -c '
