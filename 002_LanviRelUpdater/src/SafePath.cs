@@ -25,7 +25,7 @@ namespace LanviRel.Updater
             }
 
             string normalized = path.Replace('\\', '/');
-            if (normalized.StartsWith("/", StringComparison.Ordinal) || Path.IsPathRooted(path))
+            if (normalized.StartsWith("/", StringComparison.Ordinal))
             {
                 reason = "the path is rooted";
                 return false;
