@@ -84,6 +84,37 @@ namespace LanviRel.Tests
         }
 
         [Fact]
+        public void AStartAfterAnUpdateStoppedPastPromotionRestoresThePreviousClient()
+        {
+            Support.ClearSite();
+            string root = Support.NewDirectory();
+            try
+            {
+                InstallLayout layout = new InstallLayout(root);
+                UpdateSession session = new UpdateSession(layout, ChannelSettings.Resolve(root), new Downloader(), new LauncherLog(layout.LogPath));
+                Support.Publish("client", Support.GameClient, "1.0.0");
+                Assert.True(session.CheckAndUpdate(null, CancellationToken.None));
+
+                // Left as Apply leaves them when stopped after promoting: the previous client in
+                // backup, a partly promoted client/ and the journal.
+                Directory.Move(layout.ClientDirectory, layout.BackupDirectory);
+                Write(Path.Combine(layout.ClientDirectory, "stray.txt"), "partly promoted");
+                Write(layout.TransactionPath, "{\"schemaVersion\": 1, \"stage\": \"CandidatePromoted\"}");
+                Support.ClearSite();
+
+                Assert.True(session.CheckAndUpdate(null, CancellationToken.None));
+                Assert.True(File.Exists(Path.Combine(layout.ClientDirectory, "GameClient.exe")));
+                Assert.False(File.Exists(Path.Combine(layout.ClientDirectory, "stray.txt")));
+                Assert.False(Directory.Exists(layout.BackupDirectory));
+                Assert.False(File.Exists(layout.TransactionPath));
+            }
+            finally
+            {
+                Support.DeleteQuietly(root);
+            }
+        }
+
+        [Fact]
         public void OfflineARecordedRequiredUpdateBlocksPlayUntilTheInstallReachesIt()
         {
             Support.ClearSite();
