@@ -53,6 +53,13 @@ namespace LanviRel.Tests
                 Assert.Equal("release settings", File.ReadAllText(Path.Combine(layout.ClientDirectory, "config", "settings.ini")));
                 Assert.False(File.Exists(Path.Combine(layout.ClientDirectory, "old.dll")));
                 Assert.False(Directory.Exists(layout.BackupDirectory));
+
+                // Stopped after the new state is saved: recovery puts the previous state back with the client.
+                UpdateTransaction stopped = new UpdateTransaction(layout, delegate (string step) { if (step == "Committing") throw new IOException(step); });
+                Assert.Throws<IOException>(() => stopped.Apply(package, Manifest(package, "3.0.0", "\"allowDowngrade\": false"), null));
+                Assert.Equal(RecoveryOutcome.RolledBack, stopped.RecoverIfNeeded());
+                string corruption;
+                Assert.Equal("2.0.0", InstallState.Load(layout.InstalledStatePath, out corruption).ReleaseId);
             }
             finally
             {
@@ -96,8 +103,9 @@ namespace LanviRel.Tests
                 Assert.True(session.CheckAndUpdate(null, CancellationToken.None));
 
                 // Left as Apply leaves them when stopped after promoting: the previous client in
-                // backup, a partly promoted client/ and the journal.
+                // backup and its state copied, a partly promoted client/ and the journal.
                 Directory.Move(layout.ClientDirectory, layout.BackupDirectory);
+                File.Copy(layout.InstalledStatePath, layout.PreviousStatePath);
                 Write(Path.Combine(layout.ClientDirectory, "stray.txt"), "partly promoted");
                 Write(layout.TransactionPath, "{\"schemaVersion\": 1, \"stage\": \"CandidatePromoted\"}");
                 Support.ClearSite();

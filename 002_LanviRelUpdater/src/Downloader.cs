@@ -243,10 +243,13 @@ namespace LanviRel.Updater
         /// </summary>
         private static string DescribeWebException(WebException ex, string what)
         {
-            HttpWebResponse http = ex.Response as HttpWebResponse;
-            if (http != null)
+            // The error response is closed once read, so its connection is released.
+            using (HttpWebResponse http = ex.Response as HttpWebResponse)
             {
-                return what + " request failed with HTTP " + ((int)http.StatusCode).ToString() + " (" + http.StatusCode.ToString() + ")";
+                if (http != null)
+                {
+                    return what + " request failed with HTTP " + ((int)http.StatusCode).ToString() + " (" + http.StatusCode.ToString() + ")";
+                }
             }
             return what + " request failed: " + ex.Status.ToString() + " (" + ex.Message + ")";
         }

@@ -11,6 +11,7 @@ namespace LanviRel.Updater
     ///   state/installed.json    current installation proof
     ///   state/required-update.json  optional manifest that makes play explicitly blocking
     ///   state/transaction.json  present only during an update; selects the valid tree
+    ///   state/installed.previous.json  present only during an update; the state a rollback puts back
     ///   state/launcher.log      plain-text log
     ///   work/download/          partial downloads (*.part), removed after verification
     ///   work/staging/           archive extraction only, never the executable fallback
@@ -54,6 +55,11 @@ namespace LanviRel.Updater
         public string TransactionPath
         {
             get { return Path.Combine(StateDirectory, "transaction.json"); }
+        }
+
+        public string PreviousStatePath
+        {
+            get { return Path.Combine(StateDirectory, "installed.previous.json"); }
         }
 
         public string RequiredUpdatePath

@@ -258,6 +258,7 @@ namespace LanviRel.Updater
                 }
 
                 Log("helper started: pid " + process.Id + " from " + scratch);
+                process.Dispose();
                 return true;
             }
             catch (IOException ex)

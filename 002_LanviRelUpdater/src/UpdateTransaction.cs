@@ -72,12 +72,13 @@ namespace LanviRel.Updater
     /// Atomic install and rollback of one verified release package.
     ///
     /// <para>
-    /// The order is: validate the candidate in staging → move the live client
-    /// aside to the backup directory → promote staging to the client directory
-    /// → restore preserved player files → write the installed state → delete
-    /// the journal and the backup. A journal records the stage, so after a
-    /// crash <see cref="RecoverIfNeeded"/> can restore the backup or keep the
-    /// promoted client.
+    /// The order is: validate the candidate in staging → copy the installed
+    /// state → move the live client aside to the backup directory → promote
+    /// staging to the client directory → restore preserved player files →
+    /// write the installed state → delete the journal, the backup and the
+    /// copy. A journal records the stage, so after a crash
+    /// <see cref="RecoverIfNeeded"/> can restore the backup and its state or
+    /// keep the promoted client.
     /// </para>
     /// </summary>
     public sealed class UpdateTransaction
@@ -113,6 +114,13 @@ namespace LanviRel.Updater
             ValidateCandidate(_layout.StagingDirectory, manifest);
 
             Preservation preservation = new Preservation(manifest.AdditionalPreservedPaths);
+            // The installed state is copied before the journal exists, so a rollback can put it
+            // back with the previous client even after the new state is saved.
+            FileSystemOperations.DeleteFileIfExists(_layout.PreviousStatePath);
+            if (File.Exists(_layout.InstalledStatePath))
+            {
+                File.Copy(_layout.InstalledStatePath, _layout.PreviousStatePath);
+            }
             // The journal is written before the move, so a crash during the move is recovered from
             // the backup.
             WriteJournal(TransactionStage.CandidateReady, manifest);
@@ -140,15 +148,16 @@ namespace LanviRel.Updater
                     " superseded by the release; " + result.Discarded + " obsolete file(s) dropped");
             }
 
-            // The state is saved only after the player files are restored; a crash before this
-            // point leaves the backup, and recovery rolls back.
+            // The state is saved only after the player files are restored; a crash before the
+            // journal is deleted leaves the backup, and recovery rolls back to the previous state.
             InstallState.Create(manifest).Save(_layout.InstalledStatePath);
 
             _log("Committing");
             // The journal is deleted before the backup, so a crash in between leaves no journal,
-            // and the stale backup is cleared by the next Apply.
+            // and the stale backup and state copy are cleared by the next Apply.
             FileSystemOperations.DeleteFileIfExists(_layout.TransactionPath);
             FileSystemOperations.DeleteDirectoryIfExists(_layout.BackupDirectory);
+            FileSystemOperations.DeleteFileIfExists(_layout.PreviousStatePath);
 
             return result;
         }
@@ -181,8 +190,9 @@ namespace LanviRel.Updater
 
         /// <summary>
         /// Recovers an interrupted transaction from directory state: a backup
-        /// that still exists is restored as the live client; otherwise a live
-        /// client stands. Staging, backup and journal are removed afterwards.
+        /// that still exists is restored as the live client, with the state
+        /// copied before it; otherwise a live client stands. Staging, backup,
+        /// state copy and journal are removed afterwards.
         /// </summary>
         public RecoveryOutcome RecoverIfNeeded()
         {
@@ -212,6 +222,17 @@ namespace LanviRel.Updater
             // tree may be a partly promoted candidate.
             if (backupExists)
             {
+                // The state goes back first, so a crash before the move repeats both; with no copy
+                // there was no state before the update.
+                if (File.Exists(_layout.PreviousStatePath))
+                {
+                    FileSystemOperations.WriteFileAtomic(_layout.InstalledStatePath,
+                        File.ReadAllText(_layout.PreviousStatePath, Encoding.UTF8));
+                }
+                else
+                {
+                    FileSystemOperations.DeleteFileIfExists(_layout.InstalledStatePath);
+                }
                 if (liveExists)
                 {
                     FileSystemOperations.DeleteDirectoryIfExists(_layout.ClientDirectory);
@@ -230,6 +251,7 @@ namespace LanviRel.Updater
 
             FileSystemOperations.DeleteDirectoryIfExists(_layout.StagingDirectory);
             FileSystemOperations.DeleteDirectoryIfExists(_layout.BackupDirectory);
+            FileSystemOperations.DeleteFileIfExists(_layout.PreviousStatePath);
             FileSystemOperations.DeleteFileIfExists(_layout.TransactionPath);
 
             _log("Recovery outcome: " + outcome);
