@@ -155,6 +155,21 @@ namespace LanviRel.Tests
                     Assert.Equal("previous", File.ReadAllText(Path.Combine(layout.RootDirectory, name)));
                 Assert.Equal(LauncherUpdateState.RolledBack, LauncherUpdatePlan.Load(layout.LauncherUpdatePlanPath).State);
                 Assert.Equal("1.0.0", LauncherInstallRecord.LoadOrBaseline(layout.LauncherInstalledStatePath, null).Version);
+
+                // A backup that fails, with no previous file list: files never backed up stay.
+                Directory.Delete(layout.LauncherBackupDirectory, true);
+                File.WriteAllText(layout.LauncherBackupDirectory, "not a folder");
+                plan = NewPlan(layout, "9.0.0");
+                plan.PreviousFiles.Clear();
+                Assert.Equal(3, RunHelper(layout, plan, Path.Combine(Support.GameClient, "GameClient.exe")));
+                foreach (string name in ReleaseFiles)
+                    Assert.Equal("previous", File.ReadAllText(Path.Combine(layout.RootDirectory, name)));
+
+                // A record that cannot be written back: the failed rollback is not reported as done.
+                File.Delete(layout.LauncherInstalledStatePath);
+                Directory.CreateDirectory(layout.LauncherInstalledStatePath);
+                Assert.Equal(4, RunHelper(layout, NewPlan(layout, "9.0.0"), Path.Combine(Support.GameClient, "GameClient.exe")));
+                Assert.Equal(LauncherUpdateState.Applying, LauncherUpdatePlan.Load(layout.LauncherUpdatePlanPath).State);
             }
             finally
             {

@@ -15,13 +15,15 @@ namespace LanviRel.Helper
     /// Invocation is exactly:  LanviRel.Updater.Helper.exe "&lt;plan file&gt;"
     /// Exit 0 = the launcher is now on the new version AND has proven it starts;
     /// exit 2 = refused before touching anything;
-    /// exit 3 = the swap failed and was rolled back to the previous launcher.
+    /// exit 3 = the swap failed and was rolled back to the previous launcher;
+    /// exit 4 = the swap failed and so did the rollback.
     /// </summary>
     static class Program
     {
         const int ExitOk = 0;
         const int ExitRefused = 2;
         const int ExitRolledBack = 3;
+        const int ExitRollbackFailed = 4;
 
         /// <summary>The launcher is expected to exit on its own when asked.</summary>
         const int MainExitTimeoutSeconds = 60;
@@ -233,9 +235,9 @@ namespace LanviRel.Helper
                 {
                     // Every name was checked against the staging directory, so a copy fails here
                     // only on an I/O error, and that failure goes to rollback with the files
-                    // already copied.
-                    File.Copy(Path.Combine(staging, name), Path.Combine(root, name), overwrite: true);
+                    // already copied; the name is listed first, so rollback also clears a partial copy.
                     replaced.Add(name);
+                    File.Copy(Path.Combine(staging, name), Path.Combine(root, name), overwrite: true);
                 }
 
                 foreach (string name in plan.ObsoleteFiles)
@@ -266,15 +268,13 @@ namespace LanviRel.Helper
             catch (Exception ex)
             {
                 Log("apply failed: " + ex.Message);
-                RollBack(plan, planPath, backup, root);
-                return ExitRolledBack;
+                return RollBack(plan, planPath, backup, root, replaced) ? ExitRolledBack : ExitRollbackFailed;
             }
 
             if (!StartAndVerify(plan))
             {
                 Log("the new launcher did not prove it started; rolling back");
-                RollBack(plan, planPath, backup, root);
-                return ExitRolledBack;
+                return RollBack(plan, planPath, backup, root, replaced) ? ExitRolledBack : ExitRollbackFailed;
             }
 
             plan.State = LauncherUpdateState.Verified;
@@ -357,10 +357,13 @@ namespace LanviRel.Helper
             Log("timed out after " + timeout + "s waiting for the startup proof");
             try
             {
-                // A launcher that is still running but has not proven itself is killed, so the
-                // rollback copy does not fight it over its own files.
+                // A launcher that is still running but has not proven itself is killed, and its
+                // exit awaited, so the rollback copy does not fight it over its own files.
                 if (!started.HasExited)
+                {
                     started.Kill();
+                    started.WaitForExit();
+                }
             }
             catch (Exception) { /* best effort */ }
 
@@ -369,9 +372,10 @@ namespace LanviRel.Helper
 
         /// <summary>
         /// Put the previous launcher back in place and start it.  The transaction
-        /// is marked RolledBack only once the previous files are actually restored.
+        /// is marked RolledBack only once the previous files are actually restored;
+        /// false when the rollback failed.
         /// </summary>
-        static void RollBack(LauncherUpdatePlan plan, string planPath, string backup, string root)
+        static bool RollBack(LauncherUpdatePlan plan, string planPath, string backup, string root, List<string> replaced)
         {
             try
             {
@@ -390,9 +394,9 @@ namespace LanviRel.Helper
                 }
 
                 // A file the candidate added, that the previous launcher never had
-                // and that has no backup, is removed.  Only named, ownable files are
-                // ever deleted here.
-                foreach (string name in plan.Files)
+                // and that has no backup, is removed.  Only files that Apply replaced
+                // are ever deleted here.
+                foreach (string name in replaced)
                 {
                     // A name the previous version owned is kept even without a backup; only names
                     // that are new to the candidate and that have no backup copy are deleted.
@@ -408,7 +412,7 @@ namespace LanviRel.Helper
                 }
 
                 // With no previous version there is nothing to describe, so the record written by
-                // Apply, if any, is left as it is.
+                // Apply, if any, is removed and the previous release's own baseline stands.
                 if (!string.IsNullOrEmpty(plan.PreviousVersion))
                 {
                     var record = new LauncherInstallRecord
@@ -418,6 +422,10 @@ namespace LanviRel.Helper
                         Files = plan.PreviousFiles
                     };
                     record.Save(Path.Combine(root, "state", "launcher-installed.json"));
+                }
+                else if (File.Exists(Path.Combine(root, "state", "launcher-installed.json")))
+                {
+                    File.Delete(Path.Combine(root, "state", "launcher-installed.json"));
                 }
 
                 // RolledBack is saved only after the restore loop and the record write succeed; an
@@ -439,10 +447,12 @@ namespace LanviRel.Helper
                     });
                 }
                 catch (Exception) { }
+                return true;
             }
             catch (Exception ex)
             {
                 Log("ROLLBACK FAILED: " + ex);
+                return false;
             }
         }
 
