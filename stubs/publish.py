@@ -9,7 +9,7 @@ with the package's size and SHA-256. The URLs are the ones compiled into the lau
 import argparse, hashlib, json, os, re, zipfile
 
 here = os.path.dirname(os.path.abspath(__file__))
-source = open(os.path.join(here, "..", "002_LanviRelUpdater", "src", "UpdateTransaction.cs")).read()
+source = open(os.path.join(here, "..", "LanviRel.Updater", "src", "UpdateTransaction.cs")).read()
 
 parser = argparse.ArgumentParser()
 parser.add_argument("kind", choices=["client", "launcher"])

@@ -11,7 +11,7 @@ set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 site="$here/site"
 certs="$here/.certs"
-host=$(grep -o 'const string ManifestUrl = "https://[^/"]*' "$here/../002_LanviRelUpdater/src/UpdateTransaction.cs" | cut -d/ -f3)
+host=$(grep -o 'const string ManifestUrl = "https://[^/"]*' "$here/../LanviRel.Updater/src/UpdateTransaction.cs" | cut -d/ -f3)
 mkdir -p "$site" "$certs"
 
 if [ ! -f "$certs/server.pem" ]; then
