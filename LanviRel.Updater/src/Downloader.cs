@@ -63,9 +63,9 @@ namespace LanviRel.Updater
                 FileInfo info = new FileInfo(localPath);
                 // The 256 KiB manifest cap applies to both transports: here it is checked through
                 // the file size, and for HTTP while reading the body.
-                if (info.Length > 256 * 1024)
+                if (info.Length > Json.MaxDocumentBytes)
                 {
-                    throw new DownloadException("manifest exceeds " + (256 * 1024).ToString() + " bytes");
+                    throw new DownloadException("manifest exceeds " + Json.MaxDocumentBytes + " bytes");
                 }
 
                 return File.ReadAllText(localPath, Encoding.UTF8);
@@ -92,9 +92,9 @@ namespace LanviRel.Updater
                             // The size check runs as data arrives, so a server that keeps sending
                             // is cut off at about 256 KiB plus one buffer instead of filling
                             // memory.
-                            if (collected.Length > 256 * 1024)
+                            if (collected.Length > Json.MaxDocumentBytes)
                             {
-                                throw new DownloadException("manifest exceeds " + (256 * 1024).ToString() + " bytes");
+                                throw new DownloadException("manifest exceeds " + Json.MaxDocumentBytes + " bytes");
                             }
                         }
                         return Encoding.UTF8.GetString(collected.ToArray());
